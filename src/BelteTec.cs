@@ -125,9 +125,9 @@ namespace BelteTec
             }
 
             // pull in database type
-            if (config.ContainsKey("databaseType"))
+            if (config.ContainsKey("databasetype"))
             {
-                string tempVal = config["databaseType"];
+                string tempVal = config["databasetype"];
                 if (tempVal == "sql server" || tempVal == "sql_server" || tempVal == "msql")
                 {
                     databaseType = "msql";
@@ -149,7 +149,7 @@ namespace BelteTec
             FetchAndProcessData();
         }
 
-        private static void FetchAndProcessData()
+        private static void FetchAndProcessData(bool reload = false)
         {
             assets = new List<Dictionary<string, string>>();
             fieldHeaders = new List<Dictionary<string, string>>();
@@ -175,8 +175,8 @@ namespace BelteTec
             }
 
             bool obj_exists = MSQLDatabaseCheckObject("dbo.cache_inbound","table", false);
-            // Check if inbound cache exists, if not reset last processed date to ensure we have fresh data.
-            if (! obj_exists)
+            // Check if inbound cache exists, if not (or a reload is forced) reset last processed date to ensure we have fresh data.
+            if (! obj_exists || reload)
             {
                 LogMessage("dbo.cache_inbound not detected but last_processed value detected. Resetting last_processed value.","info");
                 apiLastProcessed = DateTimeOffset.MinValue;
@@ -237,15 +237,14 @@ namespace BelteTec
                 {
                     has_id_field = true;
                 }
-                // Need to force remake if new field created.
-                if (obj_exists)
+                // Need to force remake if new field created. A fresh load remakes the table anyway.
+                if (obj_exists && apiLastProcessed != DateTimeOffset.MinValue)
                 {
                     tempData = MSQLDatabaseRead("SELECT count(*) as obj_exists FROM sys.columns\r\n  WHERE Name = N'" + EscapeSqlString(fieldHeaders[i]["name"]) + "' AND Object_ID = Object_ID(N'dbo.cache_inbound')", true);
                     if (tempData.Count > 0 && tempData[0].ContainsKey("obj_exists") && tempData[0]["obj_exists"] == "0")
                     {
                         LogMessage("New field of " + fieldHeaders[i]["name"] + " detected. Need to fetch all data so that this new field is fully populated.", "info");
-                        MSQLDatabaseUpdate("DROP TABLE dbo.cache_inbound", true);
-                        FetchAndProcessData();
+                        FetchAndProcessData(true);
                         return;
                     }
                 }
@@ -747,7 +746,7 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                 LogMessage("Notifying Normevex of successful sync.","info");
                 HttpWebResponse response = null;
                 string updateUrl = apiUrl + "/integrations/status";
-                string content = "{\"tool\"=\"beltetec\",\"software\"=\"intramaps\",\"start_date\"=\"" + Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString("o") + "\",\"end_date\"=\"" + DateTime.UtcNow.ToString("o") + "\",\"assets_fetched\"=\"" + assets.Count + "\",\"assets_deleted\"=\"" + assetsToDelete.Count + "\"}";
+                string content = "{\"tool\":\"beltetec\",\"software\":\"intramaps\",\"start_date\":\"" + Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString("o") + "\",\"end_date\":\"" + DateTime.UtcNow.ToString("o") + "\",\"assets_fetched\":\"" + assets.Count + "\",\"assets_deleted\":\"" + assetsToDelete.Count + "\"}";
                 LogMessage("Posting to " + updateUrl + " with content " + content, "debug");
                 try
                 {
@@ -1271,7 +1270,7 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                     // support named attributes without an array around them
                     else if (objectName == "schema")
                     {
-                        apiDesiredAttributes = apiAttributes.Trim(',')+"," + value;
+                        apiDesiredAttributes = (apiDesiredAttributes == "" ? apiAttributes : apiDesiredAttributes).Trim(',')+"," + value;
                     }
                 }
                 if (cursor != null && cursor != "")
