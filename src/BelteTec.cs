@@ -848,6 +848,14 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                             {
                                 apiUrl = value;
                             }
+                            else if (key == "update_version_url")
+                            {
+                                updateVersionUrl = value;
+                            }
+                            else if (key == "update_url")
+                            {
+                                updateUrl = value;
+                            }
                             else if (key == "api_attributes")
                             {
                                 apiAttributes = value;
