@@ -37,7 +37,7 @@ public class ProgramTests
         Assert.Equal(1, stubs.Count("dbo.cache_inbound_pt_vw", "component_record_id = $1 AND ST_Z(shape) = 12.5", "c2"));
         Assert.Equal(7 * 4, stubs.Count("dbo.cache_lookup_for_search"));
         Assert.Equal(1, stubs.Count("dbo.cache_metadata"));
-        Assert.Contains(stubs.OutputSince(output), line => line.StartsWith("status: ") && line.Contains("\"assets_fetched\":\"7\""));
+        Assert.Contains(stubs.OutputSince(output), line => line.StartsWith("status: {\"tool\":\"beltetec\"") && line.Contains("\"assets_fetched\":\"7\""));
 
         // data_type: int and numeric values unquoted, text quoted, date as a time with offset
         Assert.Equal("integer numeric text timestamp with time zone", stubs.Scalar<string>(
