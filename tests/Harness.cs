@@ -26,7 +26,7 @@ public static class Harness
     }
 
     // The shipped config.ini with the given key=value settings put over it; "key=" drops that key.
-    public static string Config(params string[] settings)
+    public static Dictionary<string, string> Settings(params string[] settings)
     {
         var config = new Dictionary<string, string>();
         foreach (var line in System.IO.File.ReadAllLines(Path.Combine(ExeDir, "config.ini")).Concat(settings))
@@ -34,8 +34,11 @@ public static class Harness
             int at = line.IndexOf('=');
             config[line[..at]] = line[(at + 1)..];
         }
-        return string.Concat(config.Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value + "\n"));
+        return config;
     }
+
+    public static string Config(params string[] settings) =>
+        string.Concat(Settings(settings).Where(kv => kv.Value != "").Select(kv => kv.Key + "=" + kv.Value + "\n"));
 
     public static Run RunProgram(string config, Action<string> prepare = null)
     {

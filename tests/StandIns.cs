@@ -26,7 +26,7 @@ public sealed class StandIns : IDisposable
         SetVersion(File.ReadAllText(Path.Combine(Harness.Root, "stubs", "Api", "current", "version.txt")));
         Start("SqlServer", $"--port {SqlPort}");
         Start("Api", $"--port {ApiPort} --data {DataFile} --files {FilesDir}");
-        var ini = Harness.Config().Split('\n').Where(l => l.Contains('=')).ToDictionary(l => l[..l.IndexOf('=')], l => l[(l.IndexOf('=') + 1)..]);
+        var ini = Harness.Settings();
         database = $"Host=127.0.0.1;Database={ini["database_name"]};Username={ini["database_user"]};Password={ini["database_password"]}";
     }
 
