@@ -11,7 +11,7 @@ static class TSql
 {
     // Made once per database (when the marker function is missing), under an advisory lock, at login.
     // Bump the marker's name when this text changes.
-    public const string SetupMarker = "stand_in_setup_v1";
+    public const string SetupMarker = "stand_in_setup_v2";
     public const string Setup = """
         CREATE SCHEMA IF NOT EXISTS sys;
         CREATE COLLATION IF NOT EXISTS sys.ci (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
@@ -25,9 +25,7 @@ static class TSql
             FROM pg_attribute a JOIN pg_class c ON c.oid = a.attrelid
             WHERE a.attnum > 0 AND NOT a.attisdropped AND c.relkind IN ('r', 'p', 'v', 'm');
         CREATE OR REPLACE FUNCTION sys.sysdatetimeoffset() RETURNS timestamptz LANGUAGE sql STABLE AS $$ SELECT now() $$;
-        -- geometry::STGeomFromText(wkt, srid), the srid also given as text
-        CREATE OR REPLACE FUNCTION sys.stgeomfromtext(wkt text, srid int) RETURNS geometry LANGUAGE sql IMMUTABLE AS
-            $$ SELECT ST_GeomFromText(wkt, srid) $$;
+        -- geometry::STGeomFromText(wkt, srid), the srid given as text (Replace(shape_projection,'epsg',''))
         CREATE OR REPLACE FUNCTION sys.stgeomfromtext(wkt text, srid text) RETURNS geometry LANGUAGE sql IMMUTABLE AS
             $$ SELECT ST_GeomFromText(wkt, trim(srid)::int) $$;
         -- 'Point', 'LineString', 'MultiPolygon', ... as SQL Server names them
@@ -54,7 +52,7 @@ static class TSql
                 CREATE OPERATOR sys.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
             END IF;
         END $$;
-        CREATE OR REPLACE FUNCTION sys.stand_in_setup_v1() RETURNS void LANGUAGE sql AS '';
+        CREATE OR REPLACE FUNCTION sys.stand_in_setup_v2() RETURNS void LANGUAGE sql AS '';
         """;
 
     const RegexOptions I = RegexOptions.IgnoreCase;
