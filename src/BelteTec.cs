@@ -409,11 +409,12 @@ namespace BelteTec
                                 {
                                     numericValue = "'" + EscapeSqlString(numericValue) + "'";
                                 }
-                                valuesInsertStatement += numericValue + ",";
+                                valuesInsertStatement += (numericValue ?? "NULL") + ",";
                             }
                             else
                             {
-                                valuesInsertStatement += "'" + assets[a][fieldHeaders[i]["name"]].Replace("'", "''") + "',";
+                                string textValue = EscapeSqlString(assets[a][fieldHeaders[i]["name"]]);
+                                valuesInsertStatement += (textValue == null ? "NULL" : "'" + textValue + "'") + ",";
                             }
 
                         }

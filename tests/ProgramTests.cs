@@ -28,6 +28,10 @@ public class ProgramTests
     [Fact]
     public void FullSyncFillsTablesViewsAndLookupAndPostsStatus()
     {
+        var data = StandIns.Data();
+        data["components"]![2]!["asset_subtype"] = null;
+        data["components"]![2]!["condition"] = null;
+        stubs.Serve(data);
         int output = stubs.OutputCount;
         Sync("databasetype=sql server");
 
@@ -45,6 +49,8 @@ public class ProgramTests
             new[] { "component_id", "condition", "asset_description", "record_date" }, "dbo", "cache_inbound"));
         Assert.Equal(1, stubs.Count("dbo.cache_inbound", "component_id = 1001 AND condition = 3.5 AND asset_description = $1 AND record_date = $2",
             "Pit at Main St", DateTime.Parse("2025-03-01T00:00:00Z").ToUniversalTime()));
+        // a null text or number is written as NULL
+        Assert.Equal(1, stubs.Count("dbo.cache_inbound", "component_record_id = $1 AND asset_subtype IS NULL AND condition IS NULL", "c3"));
     }
 
     // J2: the next run asks only for what changed: changed components are replaced, deleted ones removed, the rest stay.
