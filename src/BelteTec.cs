@@ -1052,7 +1052,8 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                             var result = sr.ReadToEnd();
                             apiIndex += 1;
                             LogMessage("Reading from " + file.Name, "info");
-                            ReadJson(result, cursor);
+                            // Headers come from the first file; the others are read as the pages that follow it
+                            ReadJson(result, fieldHeaders.Count > 0 ? file.Name : cursor);
                         }
                     }
                 }
@@ -1282,7 +1283,8 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                         apiDesiredAttributes = (apiDesiredAttributes == "" ? apiAttributes : apiDesiredAttributes).Trim(',')+"," + value;
                     }
                 }
-                if (cursor != null && cursor != "")
+                // Local mode reads every file in the api folder already, so only the API's cursor is followed
+                if (cursor != null && cursor != "" && !(config.ContainsKey("mode") && config["mode"].ToLower() == "local"))
                 {
                     GetData(cursor);
                 }

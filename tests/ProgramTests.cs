@@ -98,7 +98,7 @@ public class ProgramTests
         Assert.Equal(3, stubs.Count("dbo.cache_inbound_asset_pt_vw"));
     }
 
-    // J4: local mode reads api/*.json, as downloaded from the API, into the same tables and views; no cache_metadata, no status post.
+    // J4: local mode reads api/*.json, as downloaded from the API page by page, into the same tables and views; no cache_metadata, no status post.
     // Each local run is a fresh load: a second one, with a new field, drops the views and the table and remakes them.
     [Fact]
     public void LocalModeLoadsTheApiFolder()
@@ -112,7 +112,13 @@ public class ProgramTests
             var fields = string.Join(",", data["attributes"]!.AsObject().Select(a => a.Key));
             Directory.CreateDirectory(Path.Combine(dir, "api"));
             File.WriteAllText(Path.Combine(dir, "api", "schema.json"), client.GetStringAsync(api + "/integrations/schema").Result);
-            File.WriteAllText(Path.Combine(dir, "api", "components.json"), client.GetStringAsync($"{api}/query?f={fields}&limit=1000&d=true").Result);
+            int page = 0;
+            for (string cursor = "0"; cursor != ""; page++)
+            {
+                var json = JsonNode.Parse(client.GetStringAsync($"{api}/query?f={fields}&limit=4&d=true&cursor={cursor}").Result)!;
+                cursor = (string)json["cursor"]!;
+                File.WriteAllText(Path.Combine(dir, "api", $"components{page}.json"), json.ToJsonString());
+            }
         }
         string config = stubs.Config("mode=local", "api_url=http://127.0.0.1:1/api/v1");
         int output = stubs.OutputCount;
