@@ -420,7 +420,8 @@ namespace BelteTec
                         }
                         else
                         {
-                            LogMessage("Skipped component " + assets[a][fieldHeaders[0]["name"]] + " as has no fields", "info");
+                            LogMessage("Skipped component " + (a + 1) + " as has no fields", "info");
+                            break;
                         }
 
                     }
@@ -429,6 +430,10 @@ namespace BelteTec
                         LogMessage("Skipped 1 component as it is missing the name in the field header", "info");
                     }
 
+                }
+                if (assets[a].Count == 0)
+                {
+                    continue;
                 }
                 // Delete duplicates if matching component_record_id detected (useful if this is an incremental update)
                 string component_record_id = null;

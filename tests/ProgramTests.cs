@@ -99,6 +99,7 @@ public class ProgramTests
     }
 
     // J4: local mode reads api/*.json, as downloaded from the API page by page, into the same tables and views; no cache_metadata, no status post.
+    // A row with no fields is skipped.
     // Each local run is a fresh load: a second one, with a new field, drops the views and the table and remakes them.
     [Fact]
     public void LocalModeLoadsTheApiFolder()
@@ -117,6 +118,7 @@ public class ProgramTests
             {
                 var json = JsonNode.Parse(client.GetStringAsync($"{api}/query?f={fields}&limit=4&d=true&cursor={cursor}").Result)!;
                 cursor = (string)json["cursor"]!;
+                if (cursor == "") json["rows"]!.AsArray().Add(new JsonArray());
                 File.WriteAllText(Path.Combine(dir, "api", $"components{page}.json"), json.ToJsonString());
             }
         }
@@ -125,6 +127,7 @@ public class ProgramTests
 
         var run = Harness.RunProgram(config, dir => Download(StandIns.Data(), dir));
         Assert.Contains("Finished processing.", run.Console);
+        Assert.Contains(" as has no fields", run.Console);
         Assert.Equal(7, stubs.Count("dbo.cache_inbound", "shape IS NOT NULL"));
         Assert.Equal(2, stubs.Count("dbo.cache_inbound_asset_ar_vw"));
         Assert.Equal(0, stubs.Count("pg_tables", "schemaname = $1 AND tablename = $2", "dbo", "cache_metadata"));
