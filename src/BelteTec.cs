@@ -191,7 +191,7 @@ namespace BelteTec
             // iterate through all the data and delete assets matching that id
             try
             {
-                foreach (Dictionary<string, string> asset in assets)
+                foreach (Dictionary<string, string> asset in new List<Dictionary<string, string>>(assets))
                 {
                     foreach (string assetDeleteId in assetsToDelete)
                     {
