@@ -1030,6 +1030,11 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
         {
             if (config.ContainsKey("mode") && config["mode"].ToLower() == "local")
             {
+                // The first call reads every file in the api folder, so a cursor found in one of them has nothing more to fetch
+                if (cursor != null)
+                {
+                    return;
+                }
                 LogMessage("Local mode requested. Searching for json in an api folder. To get the latest assets, turn off local mode in the config.ini e.g. by putting a # in front of mode=local.", "info");
                 DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + "\\api");
                 if (!dir.Exists)
@@ -1288,8 +1293,7 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                         apiDesiredAttributes = (apiDesiredAttributes == "" ? apiAttributes : apiDesiredAttributes).Trim(',')+"," + value;
                     }
                 }
-                // Local mode reads every file in the api folder already, so only the API's cursor is followed
-                if (cursor != null && cursor != "" && !(config.ContainsKey("mode") && config["mode"].ToLower() == "local"))
+                if (cursor != null && cursor != "")
                 {
                     GetData(cursor);
                 }
