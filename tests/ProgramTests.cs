@@ -24,7 +24,7 @@ public class ProgramTests
         return run;
     }
 
-    // J1: a first sync fills the table, its geometry, the views, the lookup table and cache_metadata, and posts its status.
+    // A first sync fills the table, its geometry, the views, the lookup table and cache_metadata, and posts its status.
     [Fact]
     public void FullSyncFillsTablesViewsAndLookupAndPostsStatus()
     {
@@ -53,7 +53,7 @@ public class ProgramTests
         Assert.Equal(1, stubs.Count("dbo.cache_inbound", "component_record_id = $1 AND asset_subtype IS NULL AND condition IS NULL", "c3"));
     }
 
-    // J2: the next run asks only for what changed: changed components are replaced, deleted ones removed, the rest stay.
+    // The next run asks only for what changed: changed components are replaced, deleted ones removed, the rest stay.
     [Fact]
     public void IncrementalSyncReplacesChangedAndRemovesDeleted()
     {
@@ -84,7 +84,7 @@ public class ProgramTests
         return data;
     }
 
-    // J3: a field that cache_inbound lacks makes the run reload everything, the new column filled.
+    // A field that cache_inbound lacks makes the run reload everything, the new column filled.
     [Fact]
     public void NewAttributeReloadsEverything()
     {
@@ -98,7 +98,7 @@ public class ProgramTests
         Assert.Equal(3, stubs.Count("dbo.cache_inbound_asset_pt_vw"));
     }
 
-    // J4: local mode reads api/*.json, as downloaded from the API page by page, into the same tables and views; no cache_metadata, no status post.
+    // Local mode reads api/*.json, as downloaded from the API page by page, into the same tables and views; no cache_metadata, no status post.
     // A row with no fields is skipped.
     // Each local run is a fresh load: a second one, with a new field, drops the views and the table and remakes them.
     [Fact]
@@ -139,7 +139,7 @@ public class ProgramTests
         Assert.DoesNotContain(stubs.OutputSince(output), line => line.StartsWith("status: "));
     }
 
-    // J5: mode=encrypt prints the encrypted key, and that key, put in apikey, is accepted by the API.
+    // mode=encrypt prints the encrypted key, and that key, put in apikey, is accepted by the API.
     [Fact]
     public void EncryptedKeyIsAcceptedByTheApi()
     {
@@ -152,7 +152,7 @@ public class ProgramTests
         Assert.Equal(7, stubs.Count("dbo.cache_inbound"));
     }
 
-    // J6: a newer version at the version URL is downloaded and BelteTec_Update.exe / .bat written beside the exe.
+    // A newer version at the version URL is downloaded and BelteTec_Update.exe / .bat written beside the exe.
     [Fact]
     public void NewerVersionIsDownloadedBesideTheExe()
     {
@@ -179,7 +179,7 @@ public class ProgramTests
         Assert.False(File.Exists(run.File("BelteTec_Update.exe")));
     }
 
-    // J7: each mistake the code checks for ends the run with its own ERROR line, in the console and in BelteTec.log.
+    // Each mistake the code checks for ends the run with its own ERROR line, in the console and in BelteTec.log.
     [Theory]
     [InlineData("apikey=", "No apikey detected in the config.")]
     [InlineData("database_host=", "No database_host detected in the config.")]
