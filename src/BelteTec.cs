@@ -751,12 +751,12 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                 // notify Normevex that we've successful completed a data sync.
                 LogMessage("Notifying Normevex of successful sync.","info");
                 HttpWebResponse response = null;
-                string updateUrl = apiUrl + "/integrations/status";
+                string statusUrl = apiUrl + "/integrations/status";
                 string content = "{\"tool\":\"beltetec\",\"software\":\"intramaps\",\"start_date\":\"" + Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString("o") + "\",\"end_date\":\"" + DateTime.UtcNow.ToString("o") + "\",\"assets_fetched\":\"" + assets.Count + "\",\"assets_deleted\":\"" + assetsToDelete.Count + "\"}";
-                LogMessage("Posting to " + updateUrl + " with content " + content, "debug");
+                LogMessage("Posting to " + statusUrl + " with content " + content, "debug");
                 try
                 {
-                    var request = (HttpWebRequest)WebRequest.Create(updateUrl);
+                    var request = (HttpWebRequest)WebRequest.Create(statusUrl);
                     request.Method = "POST";
                     request.Headers.Add("Authorization", "Bearer " + apikeyUnencrypted);
                     request.ContentType = "application/json";
