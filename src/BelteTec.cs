@@ -453,7 +453,7 @@ namespace BelteTec
                 List<Dictionary<string, string>> count = MSQLDatabaseRead("select COUNT(*) from dbo.cache_inbound WHERE component_record_id = '" + EscapeSqlString(component_record_id) + "'", false);
                 try
                 {
-                    if (Convert.ToInt32(count[0]["col0"].ToString()) < 1)
+                    if (Convert.ToInt32(count[0]["col0"]) < 1)
                     {
                         LogMessage("Didn't insert " + component_record_id, "debug");
                     }
@@ -781,7 +781,7 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                 }
                 catch (Exception e)
                 {
-                    LogMessage("Unable to notify Normevex of success due to error. Ignoring. Error:" + e.Message.ToString(),"debug");
+                    LogMessage("Unable to notify Normevex of success due to error. Ignoring. Error:" + e.Message,"debug");
                 }
                 finally
                 {
@@ -1192,12 +1192,11 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
             {
                 while (reader.Read())
                 {
-                    string valueType = null;
+                    string valueType = reader.TokenType.ToString();
                     string value = null;
-                    valueType = reader.TokenType.ToString();
                     if (reader.Value != null)
                     {
-                        value = (reader.Value).ToString();
+                        value = reader.Value.ToString();
                     }
 
                     // Values into dictionaries below
@@ -1434,9 +1433,7 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                 LogMessage("Unexpected sql expected. Ensure sql doesn't contain any ; and is not malicious. SQL: " + sql, "error");
                 return;
             }
-            string commandType = null;
-
-            commandType = sql.ToUpper().Substring(0, sql.IndexOf(' ')).Trim();
+            string commandType = sql.ToUpper().Substring(0, sql.IndexOf(' ')).Trim();
             // validation
             if (commandType != "DROP" && commandType != "CREATE" && !sql.ToUpper().StartsWith("DBCC CHECKIDENT") && !sql.ToUpper().StartsWith("INSERT INTO DBO.") && !sql.ToUpper().StartsWith("ALTER TABLE DBO.") && !sql.ToUpper().Contains("ADD CONSTRAINT") && !sql.ToUpper().StartsWith("DELETE FROM DBO.") && !sql.ToUpper().StartsWith("ALTER TABLE dbo.cache_inbound DROP COLUMN") && !sql.ToUpper().StartsWith("ALTER TABLE dbo.cache_inbound ADD shape") && ! sql.ToUpper().StartsWith("UPDATE DBO.CACHE_INBOUND SET SHAPE ="))
             {
