@@ -831,16 +831,16 @@ WITH (PAD_INDEX = OFF, STATISTICS_NORECOMPUTE = OFF, SORT_IN_TEMPDB = OFF, DROP_
                     string line;
                     while ((line = sr.ReadLine()) != null)
                     {
-                        int firstColon = line.IndexOf('=');
+                        int firstEquals = line.IndexOf('=');
                         if (!line.StartsWith("#") && line.Contains("="))
                         {
-                            if (line.EndsWith("=") && firstColon+1 == line.Length)
+                            if (line.EndsWith("=") && firstEquals+1 == line.Length)
                             {
                                 continue;
                             }
                             //Support values that contain =
-                            string key = line.Substring(0, firstColon).ToLower().Trim();
-                            string value = line.Substring(firstColon+1).Trim();
+                            string key = line.Substring(0, firstEquals).ToLower().Trim();
+                            string value = line.Substring(firstEquals+1).Trim();
 
                             if (key=="debug_mode" && value.ToLower() == "true")
                             {
