@@ -12,7 +12,7 @@ static class TSql
     // Made once per database (when the marker function is missing), under an advisory lock, at login.
     // Bump the marker's name when this text changes.
     public const string SetupMarker = "stand_in_setup_v2";
-    public const string Setup = """
+    public const string Setup = $"""
         CREATE SCHEMA IF NOT EXISTS sys;
         CREATE COLLATION IF NOT EXISTS sys.ci (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
         -- OBJECT_ID(name [, type]): 'U' table, 'V' view
@@ -52,7 +52,7 @@ static class TSql
                 CREATE OPERATOR sys.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
             END IF;
         END $$;
-        CREATE OR REPLACE FUNCTION sys.stand_in_setup_v2() RETURNS void LANGUAGE sql AS '';
+        CREATE OR REPLACE FUNCTION sys.{SetupMarker}() RETURNS void LANGUAGE sql AS '';
         """;
 
     const RegexOptions I = RegexOptions.IgnoreCase;
